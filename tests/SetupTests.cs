@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
+using System.Diagnostics;
+using System.Threading;
 using MelnoTor.Setup;
 using Microsoft.Win32;
 using Xunit;
@@ -49,6 +51,38 @@ namespace Tests {
         Assert.Equal("\"" + Path.Combine(folder, "Uninstall.exe") + "\" /uninstall", key.GetValue("UninstallString"));
       }
       Assert.Equal(folder, SetupInfo.ExistingInstallFolder());
+      RemoveKey();
+    }
+
+    static void RemoveKey() {
+      using (var hk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+        hk.DeleteSubKeyTree(SetupInfo.UninstallKey, false);
+    }
+
+    static void Answer(string title, Process process) {
+      // Presses Enter (Yes, then OK) in each message box of the uninstaller as it appears.
+      var press = new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \"" + title + "\" windowfocus --sync %1 key Return") { UseShellExecute = false };
+      for (int i = 0; i < 10 && !process.HasExited; i++)
+        using (var xdotool = Process.Start(press)) { if (!xdotool.WaitForExit(20000)) xdotool.Kill(); Thread.Sleep(500); }
+    }
+
+    [Fact]
+    public void UninstallRemovesRecordedFilesKeyAndFolder() {
+      string parent = Path.Combine(TestProfile.NewFolder(), "MelnoTor"), folder = Path.Combine(parent, "GartaNia Desktop Player");
+      Install(folder);
+      // An in-process install copies the test runner as Uninstall.exe; the uninstaller is Setup.exe.
+      File.Copy(typeof(Installer).Assembly.Location, Path.Combine(folder, "Uninstall.exe"), true);
+
+      var start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "Uninstall.exe") + "\"") { UseShellExecute = false };
+      string stubs = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(SetupTests).Assembly.Location), "../../../../stubs"));
+      start.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+      using (var uninstall = Process.Start(start)) {
+        Answer("GartaNia Desktop Player Uninstall", uninstall);
+        Assert.True(uninstall.WaitForExit(30000));
+      }
+      for (int i = 0; i < 100 && Directory.Exists(parent); i++) Thread.Sleep(100);
+      Assert.False(Directory.Exists(parent));
+      Assert.Null(SetupInfo.ExistingInstallFolder());
     }
 
     [Fact]
