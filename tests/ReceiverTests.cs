@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using GartaNia;
 using Xunit;
 
@@ -48,7 +49,7 @@ namespace Tests {
     }
 
     [Fact]
-    public void PlaysStreamWithTitleMetersScopeAndDecodesPicture() {
+    public async Task PlaysStreamWithTitleMetersScopeAndDecodesPicture() {
       using (var server = new LoopbackServer(Serve))
       using (var receiver = new Receiver()) {
         Save(server.Root + "stream.mp3", Closed(), false);
@@ -64,9 +65,9 @@ namespace Tests {
           if (e.Type == "rows") Buffer.BlockCopy(e.Pixels, 0, picture, e.First * 320 * 4, e.Pixels.Length);
           if (e.Type == "end") outcome = e.Outcome;
         };
-        receiver.StartAsync("Main").Wait();
+        await receiver.StartAsync("Main");
         Assert.True(Wait(() => outcome != null, 90), "no picture: " + string.Join(" | ", status));
-        receiver.StopAsync().Wait();
+        await receiver.StopAsync();
 
         Assert.Contains("LIVE · MAIN · Loopback Station", status);
         Assert.Equal("STOPPED", status.Last());
@@ -87,7 +88,7 @@ namespace Tests {
     }
 
     [Fact]
-    public void DeadMainFailsOverToReserveOrGoesOffAir() {
+    public async Task DeadMainFailsOverToReserveOrGoesOffAir() {
       using (var server = new LoopbackServer(Serve))
       using (var receiver = new Receiver()) {
         var status = new ConcurrentQueue<string>(); var active = new ConcurrentQueue<string>();
@@ -95,16 +96,16 @@ namespace Tests {
         receiver.ActiveStream += active.Enqueue;
 
         Save(Closed(), server.Root + "stream.mp3", true);
-        receiver.StartAsync("Main").Wait();
+        await receiver.StartAsync("Main");
         Assert.True(Wait(() => status.Any(s => s.StartsWith("LIVE · RESERVE")), 30), string.Join(" | ", status));
         Assert.Equal(new[] { "Main", "Reserve" }, active);
         Assert.Contains("CONNECTING · RESERVE", status);
 
         Save(Closed(), server.Root + "stream.mp3", false);
-        receiver.StartAsync("Main").Wait();
+        await receiver.StartAsync("Main");
         Assert.True(Wait(() => status.Any(s => s.StartsWith("OFF AIR · ")), 30), string.Join(" | ", status));
         Assert.Equal("Main", active.Last());
-        receiver.StopAsync().Wait();
+        await receiver.StopAsync();
         Assert.Equal("STOPPED", status.Last());
       }
     }
