@@ -177,7 +177,7 @@ namespace GartaNia {
       int recent = Math.Min(ScopePairs, pairs);
       var frame = new float[recent * 2];
       Array.Copy(stereo, (pairs - recent) * 2, frame, 0, frame.Length);
-      var scope = Scope; if (scope != null) scope(new StereoScopeFrame(frame));
+      Raise(Scope, new StereoScopeFrame(frame));
     }
 
     static float[] Channel(float[] stereo, int pairs, string channel) {
