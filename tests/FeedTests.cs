@@ -17,13 +17,13 @@ namespace Tests {
       router.Song += s => shown.Add("song:" + s);
 
       router.Mode = "Songs"; router.SharedTitle("Artist - One");
-      router.Mode = "Messages"; router.SharedTitle("Hello");
+      router.Mode = "Messages"; router.SharedTitle("Title"); router.AcceptMessage(" Hello \n");
+      router.SharedTitle("Title"); router.AcceptMessage("Hello"); router.AcceptMessage("  ");
       router.Mode = "Ignore"; router.SharedTitle("Nowhere");
-      router.AcceptMessage(" Hello \n"); router.AcceptMessage("  "); router.AcceptSong("Artist - One");
-      router.AcceptSong("Artist - Two");
+      router.AcceptSong("Artist - One"); router.AcceptSong("Artist - Two");
       router.Reset(); router.AcceptMessage("Hello");
 
-      Assert.Equal(new[] { "song:Artist - One", "message:Hello", "song:Artist - Two", "message:Hello" }, shown);
+      Assert.Equal(new[] { "song:Artist - One", "message:Title", "message:Hello", "song:Artist - Two", "message:Hello" }, shown);
     }
 
     [Fact]

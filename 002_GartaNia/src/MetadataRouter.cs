@@ -4,7 +4,7 @@ namespace GartaNia {
   /// <summary>Routes stream titles and feed texts to the song or message display, showing each
   /// text once until it changes.</summary>
   public sealed class MetadataRouter {
-    string lastMessage, lastSong;
+    string lastMessage, lastSong, lastTitle;
 
     /// <summary>Settings.SharedTitleMode: "Songs", "Messages" or "Ignore".</summary>
     public string Mode = "Messages";
@@ -13,14 +13,14 @@ namespace GartaNia {
 
     public void SharedTitle(string title) {
       if (Mode == "Songs") AcceptSong(title);
-      else if (Mode == "Messages") AcceptMessage(title);
+      else if (Mode == "Messages") Accept(title, ref lastTitle, Message);
     }
 
     public void AcceptMessage(string text) { Accept(text, ref lastMessage, Message); }
     public void AcceptSong(string text) { Accept(text, ref lastSong, Song); }
 
-    /// <summary>Forgets the last message and song, so they show again on the next connection.</summary>
-    public void Reset() { lastMessage = lastSong = null; }
+    /// <summary>Forgets the last message, song and title, so they show again on the next connection.</summary>
+    public void Reset() { lastMessage = lastSong = lastTitle = null; }
 
     static void Accept(string text, ref string last, Action<string> target) {
       if (string.IsNullOrWhiteSpace(text)) return;
