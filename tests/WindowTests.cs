@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using GartaNia;
 using Xunit;
@@ -84,6 +85,29 @@ namespace Tests {
         Assert.DoesNotContain("Robot36-20200101-000000-0000000.png", files);
         Assert.Single(files, f => f.EndsWith("-partial.png"));
       }
+    }
+
+    static object Field(object owner, string name) {
+      return owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+    }
+
+    [Fact]
+    public void TrayMenuMutesWhileHiddenAndExitSavesFaderVolume() {
+      new Settings { Tray = true, Volume = 65 }.Save();
+      var form = new MainForm();
+      form.Show();
+      // Minimised with Tray on, the window hides itself; Xvfb has no window manager to minimise it.
+      form.Hide();
+      var menu = ((NotifyIcon)Field(form, "tray")).ContextMenuStrip.Items.Cast<ToolStripItem>();
+      menu.Single(i => i.Text == "Mute").PerformClick();
+      Assert.True(((Receiver)Field(form, "receiver")).Muted);
+      Assert.NotNull(ButtonOf(form, "Unmute"));
+
+      ((TrackBar)Field(form, "volume")).Value = 23;
+      menu.Single(i => i.Text == "Exit").PerformClick();
+      for (var until = DateTime.UtcNow.AddSeconds(10); !form.IsDisposed && DateTime.UtcNow < until; System.Threading.Thread.Sleep(20)) Application.DoEvents();
+      Assert.True(form.IsDisposed);
+      Assert.Equal(23, Settings.Load().Volume);
     }
 
     static T Find<T>(Form form, string name) where T : Control { return (T)form.Controls.Find(name, true).Single(); }

@@ -95,7 +95,8 @@ namespace GartaNia
             toolbar.Controls.Add(volume); volume.Value = settings.Volume;
             volume.Scroll += (s, e) => { settings.Volume = volume.Value; receiver.Volume = volume.Value; };
             mute.Width = 75;
-            mute.Click += (s, e) => { receiver.Muted = !receiver.Muted; mute.Text = receiver.Muted ? "Unmute" : "Mute"; };
+            EventHandler toggleMute = (s, e) => { receiver.Muted = !receiver.Muted; mute.Text = receiver.Muted ? "Unmute" : "Mute"; };
+            mute.Click += toggleMute;
             toolbar.Controls.Add(mute);
             // SelectedIndex is set before the handler below is attached, so the initial selection
             // does not trigger a Play.
@@ -207,8 +208,8 @@ namespace GartaNia
             menu.Items.Add("Show GartaNia", null, (s, e) => { Show(); WindowState = FormWindowState.Normal; Activate(); });
             menu.Items.Add("Play", null, async (s, e) => await Play());
             menu.Items.Add("Stop", null, async (s, e) => await Stop(false));
-            menu.Items.Add("Mute", null, (s, e) => mute.PerformClick());
-            menu.Items.Add("Exit", null, (s, e) => { closing = true; Close(); });
+            menu.Items.Add("Mute", null, toggleMute);
+            menu.Items.Add("Exit", null, (s, e) => Close());
             tray.Icon = Icon; tray.Text = "GartaNia"; tray.ContextMenuStrip = menu;
             tray.DoubleClick += (s, e) => { Show(); WindowState = FormWindowState.Normal; };
             // Hiding to the tray happens only when the tray setting is on. Otherwise minimize
