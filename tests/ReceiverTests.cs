@@ -17,16 +17,16 @@ namespace Tests {
 
     public ReceiverTests() { TestProfile.Use(); }
 
-    /// <summary>Serves the test MP3 twice over as an ICY stream, with the title in the first
-    /// metadata block when the client asks for metadata.</summary>
-    static void Serve(HttpListenerContext c) {
+    /// <summary>Serves the test MP3 twice over from byte start on as an ICY stream, with the title
+    /// in the first metadata block when the client asks for metadata.</summary>
+    static void Serve(HttpListenerContext c, int start) {
       byte[] mp3 = File.ReadAllBytes(TestProfile.Data("robot36.mp3"));
       bool icy = c.Request.Headers["Icy-MetaData"] == "1";
       c.Response.ContentType = "audio/mpeg";
       c.Response.Headers["icy-name"] = "Loopback Station";
       if (icy) c.Response.Headers["icy-metaint"] = Metaint.ToString();
       var body = new MemoryStream();
-      byte[] audio = mp3.Concat(mp3).ToArray();
+      byte[] audio = mp3.Concat(mp3).Skip(start).ToArray();
       for (int at = 0; at < audio.Length; at += Metaint) {
         body.Write(audio, at, Math.Min(Metaint, audio.Length - at));
         if (!icy) continue;
@@ -50,7 +50,7 @@ namespace Tests {
 
     [Fact]
     public async Task PlaysStreamWithTitleMetersScopeAndDecodesPicture() {
-      using (var server = new LoopbackServer(Serve))
+      using (var server = new LoopbackServer(c => Serve(c, 0)))
       using (var receiver = new Receiver()) {
         Save(server.Root + "stream.mp3", Closed(), false);
         var status = new ConcurrentQueue<string>(); var titles = new ConcurrentQueue<string>();
@@ -88,8 +88,24 @@ namespace Tests {
     }
 
     [Fact]
+    public async Task JoiningMidFrameStartsAtTheNextFrame() {
+      using (var server = new LoopbackServer(c => Serve(c, 1485)))
+      using (var receiver = new Receiver()) {
+        Save(server.Root + "stream.mp3", Closed(), false);
+        var status = new ConcurrentQueue<string>();
+        float level = 0;
+        receiver.Status += status.Enqueue;
+        receiver.Levels += (a, b, c, d) => level = Math.Max(level, Math.Max(a, b));
+        await receiver.StartAsync("Main");
+        Assert.True(Wait(() => level > 0.01f, 30), string.Join(" | ", status));
+        await receiver.StopAsync();
+        Assert.Contains("LIVE · MAIN · Loopback Station", status);
+      }
+    }
+
+    [Fact]
     public async Task DeadMainFailsOverToReserveOrGoesOffAir() {
-      using (var server = new LoopbackServer(Serve))
+      using (var server = new LoopbackServer(c => Serve(c, 0)))
       using (var receiver = new Receiver()) {
         var status = new ConcurrentQueue<string>(); var active = new ConcurrentQueue<string>();
         receiver.Status += status.Enqueue;

@@ -108,6 +108,7 @@ namespace GartaNia {
         string station = response.Headers["icy-name"];
         var icy = new IcyStream(response.GetResponseStream(), metaint,
           title => { if (title != lastTitle) { lastTitle = title; Raise(SharedTitle, title); } });
+        icy.SkipToFrame();
         var mp3 = new MpegFile(icy);
         int channels = mp3.Channels;
         var buffered = new BufferedWaveProvider(new WaveFormat(mp3.SampleRate, 16, 2)) {
@@ -202,12 +203,20 @@ namespace GartaNia {
       readonly Action<string> title;
       int untilMeta;
       long position;
+      byte[] ahead = new byte[0];
+      int aheadAt;
 
       public IcyStream(Stream source, int metaint, Action<string> title) {
         this.source = source; this.metaint = metaint; this.title = title; untilMeta = metaint;
       }
 
       public override int Read(byte[] buffer, int offset, int count) {
+        if (aheadAt < ahead.Length) {
+          int k = Math.Min(count, ahead.Length - aheadAt);
+          Buffer.BlockCopy(ahead, aheadAt, buffer, offset, k);
+          aheadAt += k;
+          return k;
+        }
         if (metaint > 0 && untilMeta == 0) {
           int length = source.ReadByte();
           if (length < 0) return 0;
@@ -218,6 +227,46 @@ namespace GartaNia {
         if (metaint > 0) untilMeta -= n;
         position += n;
         return n;
+      }
+
+      /// <summary>Reads on to the first Layer III frame header that a header of the same version,
+      /// layer and sample rate follows one frame later; Read then starts at that frame. A stream
+      /// joined mid-frame would otherwise make the decoder lock onto a false header.</summary>
+      public void SkipToFrame() {
+        var data = new byte[16384];
+        int length = 0, at = 0, n;
+        bool found = false;
+        while (true) {
+          for (; at + 4 <= length; at++) {
+            int size = FrameLength(data, at);
+            if (size == 0) continue;
+            if (at + size + 4 > length) break;
+            found = FrameLength(data, at + size) > 0 && (data[at + 1] & 0x1E) == (data[at + size + 1] & 0x1E)
+              && (data[at + 2] & 0x0C) == (data[at + size + 2] & 0x0C);
+            if (found) break;
+          }
+          if (found) break;
+          Buffer.BlockCopy(data, at, data, 0, length - at); length -= at; at = 0;
+          if ((n = Read(data, length, data.Length - length)) <= 0) break;
+          length += n;
+        }
+        ahead = new byte[length - at];
+        Buffer.BlockCopy(data, at, ahead, 0, ahead.Length);
+      }
+
+      static readonly int[] Mpeg1Kbps = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320 },
+        Mpeg2Kbps = { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160 },
+        Mpeg1Rates = { 44100, 48000, 32000 };
+
+      /// <summary>The length of the Layer III frame whose header starts at data[at], or 0 if there
+      /// is no such header there (free format, bitrate index 15 and sample rate index 3 are none).</summary>
+      static int FrameLength(byte[] data, int at) {
+        int version = (data[at + 1] >> 3) & 3, bitrate = data[at + 2] >> 4, rate = (data[at + 2] >> 2) & 3;
+        if (data[at] != 0xFF || (data[at + 1] & 0xE0) != 0xE0 || version == 1 || ((data[at + 1] >> 1) & 3) != 1
+          || bitrate == 0 || bitrate == 15 || rate == 3) return 0;
+        int sampleRate = Mpeg1Rates[rate] >> (version == 3 ? 0 : version == 2 ? 1 : 2);
+        return version == 3 ? 144000 * Mpeg1Kbps[bitrate] / sampleRate + ((data[at + 2] >> 1) & 1)
+          : 72000 * Mpeg2Kbps[bitrate] / sampleRate + ((data[at + 2] >> 1) & 1);
       }
 
       void Metadata(int length) {
