@@ -265,8 +265,7 @@ namespace GartaNia {
         if (data[at] != 0xFF || (data[at + 1] & 0xE0) != 0xE0 || version == 1 || ((data[at + 1] >> 1) & 3) != 1
           || bitrate == 0 || bitrate == 15 || rate == 3) return 0;
         int sampleRate = Mpeg1Rates[rate] >> (version == 3 ? 0 : version == 2 ? 1 : 2);
-        return version == 3 ? 144000 * Mpeg1Kbps[bitrate] / sampleRate + ((data[at + 2] >> 1) & 1)
-          : 72000 * Mpeg2Kbps[bitrate] / sampleRate + ((data[at + 2] >> 1) & 1);
+        return (version == 3 ? 144000 * Mpeg1Kbps[bitrate] : 72000 * Mpeg2Kbps[bitrate]) / sampleRate + ((data[at + 2] >> 1) & 1);
       }
 
       void Metadata(int length) {
