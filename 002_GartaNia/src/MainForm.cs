@@ -311,7 +311,8 @@ namespace GartaNia
 
         private void PopOut()
         {
-            picture.Show(this); messages.Show(this);
+            // Show(owner) throws on a form that is already visible (a second click, or after auto-open).
+            if (!picture.Visible) picture.Show(this); if (!messages.Visible) messages.Show(this);
             var work = Screen.FromControl(this).WorkingArea;
             // The pop-out windows are placed 8 px to the right of the main form and clamped to the
             // working area. On a 1920 px screen a 400 px wide window at Right 1700 therefore lands
@@ -327,6 +328,8 @@ namespace GartaNia
             menu.Items.Add("About GartaNia", null, (s, e) => MessageBox.Show(this,
                 "SelvoNor 1.0.2\nStandalone stream receiver · Robot 36 SSTV\nCreated by MelnoTor / Jordan Avery\nMusic beyond borders.\n\nNative WinForms / .NET Framework 4.8",
                 "About GartaNia"));
+            // A new menu is made on each click, so it is disposed once it has closed and its click has run.
+            menu.Closed += (s, e) => BeginInvoke((MethodInvoker)menu.Dispose);
             menu.Show(Cursor.Position);
         }
 
