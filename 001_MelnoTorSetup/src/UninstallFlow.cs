@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -98,10 +99,10 @@ namespace MelnoTor.Setup
             Installer.TryDelete(manifestPath);
 
             // Folders the installation created are removed only if they are now empty.
-            foreach (string sub in Directory.GetDirectories(folder))
+            foreach (string sub in Directory.GetDirectories(folder, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
             {
-                // Only direct subfolders are checked, and each is removed only if it is already
-                // empty.
+                // Deeper subfolders come first, so a parent that held only empty folders is empty
+                // by its turn. Each is removed only if it is already empty.
                 try { if (Directory.GetFileSystemEntries(sub).Length == 0) Directory.Delete(sub); }
                 catch { }
             }
