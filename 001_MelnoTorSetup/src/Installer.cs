@@ -31,10 +31,10 @@ namespace MelnoTor.Setup
             {
                 // The full path is compared, so a copy of the player running from another folder
                 // does not block Setup.
-                string target = Path.Combine(Path.GetFullPath(folder), "GartaNiaDesktopPlayer.exe");
+                string target = Path.Combine(Path.GetFullPath(folder), SetupInfo.ExeName);
                 bool running = false;
                 // Process names carry no extension, so ".exe" is stripped before the lookup.
-                foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("GartaNiaDesktopPlayer.exe")))
+                foreach (Process p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(SetupInfo.ExeName)))
                 {
                     try
                     {
@@ -147,7 +147,7 @@ namespace MelnoTor.Setup
                         extracted.Add(rel);
                         // The manifest may come at any position in the archive. It is only used
                         // after every entry is in place.
-                        if (string.Equals(rel, "PAYLOAD-MANIFEST.txt", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(rel, SetupInfo.PayloadManifest, StringComparison.OrdinalIgnoreCase))
                             payloadManifest = ReadPayloadManifest(dest);
                     }
                 }
@@ -174,7 +174,7 @@ namespace MelnoTor.Setup
                 }
 
                 // ---- must-have files are present ----
-                if (!payloadManifest.ContainsKey("GartaNiaDesktopPlayer.exe") ||
+                if (!payloadManifest.ContainsKey(SetupInfo.ExeName) ||
                     !payloadManifest.ContainsKey("libmp3lame.dll"))
                     throw new InvalidDataException("The package is incomplete (program or libmp3lame.dll missing).");
 
@@ -202,13 +202,13 @@ namespace MelnoTor.Setup
 
                 // ---- install manifest (used by the uninstaller) ----
                 List<string> manifestLines = new List<string>();
-                manifestLines.Add("# GartaNia Desktop Player 1.0.2 - files installed by Setup");
+                manifestLines.Add("# " + SetupInfo.Product + " " + SetupInfo.Version + " - files installed by Setup");
                 // Record format read by UninstallFlow: "file|" plus a path relative to the folder,
                 // or "link|" plus an absolute shortcut path.
                 foreach (string rel in extracted) manifestLines.Add("file|" + rel);
                 if (desktopShortcut) manifestLines.Add("link|" + SetupInfo.DesktopShortcut);
                 if (startMenuShortcut) manifestLines.Add("link|" + SetupInfo.StartMenuShortcut);
-                string manifestPath = Path.Combine(folder, "install-manifest.txt");
+                string manifestPath = Path.Combine(folder, SetupInfo.ManifestName);
                 if (File.Exists(manifestPath))
                 {
                     string backup = manifestPath + ".setup-bak";
@@ -224,7 +224,7 @@ namespace MelnoTor.Setup
 
                 // ---- shortcuts ----
                 report(0.93, "Creating shortcuts…");
-                string target = Path.Combine(folder, "GartaNiaDesktopPlayer.exe");
+                string target = Path.Combine(folder, SetupInfo.ExeName);
                 // An unchecked shortcut is removed, so a reinstall drops one that an earlier run
                 // created.
                 if (desktopShortcut)
@@ -257,11 +257,11 @@ namespace MelnoTor.Setup
                 // The 64-bit view keeps a 32-bit Setup process from being redirected to
                 // WOW6432Node. The uninstaller deletes from the same view.
                 using (RegistryKey hk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey key = hk.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MelnoTor.GartaNiaDesktopPlayer"))
+                using (RegistryKey key = hk.CreateSubKey(SetupInfo.UninstallKey))
                 {
-                    key.SetValue("DisplayName", "GartaNia Desktop Player");
-                    key.SetValue("DisplayVersion", "1.0.2");
-                    key.SetValue("Publisher", "MelnoTor");
+                    key.SetValue("DisplayName", SetupInfo.Product);
+                    key.SetValue("DisplayVersion", SetupInfo.Version);
+                    key.SetValue("Publisher", SetupInfo.Publisher);
                     key.SetValue("InstallLocation", folder);
                     key.SetValue("DisplayIcon", target + ",0");
                     // The path is quoted so a folder with spaces stays one argument. /uninstall
@@ -363,7 +363,7 @@ namespace MelnoTor.Setup
             try { Process.Start("explorer.exe", "\"" + exe + "\""); }
             catch (Exception ex)
             {
-                MessageBox.Show("The program could not be started:\n" + ex.Message, "GartaNia Desktop Player", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show("The program could not be started:\n" + ex.Message, SetupInfo.Product, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
     }

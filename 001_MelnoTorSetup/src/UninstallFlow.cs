@@ -21,7 +21,7 @@ namespace MelnoTor.Setup
         public static void Run()
         {
             string folder = Path.GetDirectoryName(Application.ExecutablePath);
-            string manifestPath = Path.Combine(folder, "install-manifest.txt");
+            string manifestPath = Path.Combine(folder, SetupInfo.ManifestName);
 
             // Without the record nothing is removed, not even the shortcuts or the registry entry.
             if (!File.Exists(manifestPath))
@@ -88,7 +88,7 @@ namespace MelnoTor.Setup
                 {
                     // false: a missing key is not an error. This is the same 64-bit view that
                     // Install writes to.
-                    hk.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\MelnoTor.GartaNiaDesktopPlayer", false);
+                    hk.DeleteSubKeyTree(SetupInfo.UninstallKey, false);
                 }
             }
             catch (Exception ex) { failures.Add("registry: " + ex.Message); }
@@ -128,7 +128,7 @@ namespace MelnoTor.Setup
                 // "MelnoTor" parent is removed the same way.
                 string cleanup = "/c ping -n 4 127.0.0.1 >nul & del /f /q \"" + Application.ExecutablePath + "\""
                                + " & rmdir \"" + folder + "\""
-                               + (parent != null && Path.GetFileName(parent).Equals("MelnoTor", StringComparison.OrdinalIgnoreCase)
+                               + (parent != null && Path.GetFileName(parent).Equals(SetupInfo.Publisher, StringComparison.OrdinalIgnoreCase)
                                    ? " & rmdir \"" + parent + "\""
                                    : string.Empty);
                 ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", cleanup);
