@@ -153,7 +153,7 @@ namespace MelnoTor.Setup {
             if (_logo != null)
                 g.DrawImage(_logo, new Rectangle(Ui.Px(25), Ui.Px(40), Ui.Px(130), Ui.Px(130)));
             using (Font f = new Font("Segoe UI", 14f, FontStyle.Bold))
-                TextRenderer.DrawText(g, "MelnoTor", f, new Rectangle(0, Ui.Px(178), _side.Width, Ui.Px(30)), Ui.Steel, TextFormatFlags.HorizontalCenter);
+                TextRenderer.DrawText(g, SetupInfo.Publisher, f, new Rectangle(0, Ui.Px(178), _side.Width, Ui.Px(30)), Ui.Steel, TextFormatFlags.HorizontalCenter);
             using (Font f = new Font("Segoe UI", 8.25f))
                 TextRenderer.DrawText(g, SetupInfo.Product + "\nVersion " + SetupInfo.Version, f, new Rectangle(Ui.Px(8), Ui.Px(214), _side.Width - Ui.Px(16), Ui.Px(40)), Ui.SteelDim, TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
 
@@ -193,7 +193,7 @@ namespace MelnoTor.Setup {
                 case Page.Welcome:
                     _title.Text = "Welcome";
                     _body.Text = "This wizard installs " + SetupInfo.Product + " " + SetupInfo.Version + " by " + SetupInfo.Publisher + ".\n\n" +
-                        "It includes the program, its bundled 64-bit MP3 encoder (" + "LAME 3.100) and licence files. " +
+                        "It includes the program, its bundled 64-bit MP3 encoder (LAME 3.100) and licence files. " +
                         "Windows 10 or 11 (64-bit) with .NET Framework 4.8 is required.\n\nClick Next to continue.";
                     break;
                 case Page.Folder:
