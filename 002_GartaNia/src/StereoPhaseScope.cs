@@ -138,7 +138,7 @@ namespace GartaNia
                 TextRenderer.DrawText(g, "R", font, new Point((int)(cx + radius * 0.76f), (int)(cy - radius * 0.76f) - 8), Theme.Dim);
                 TextRenderer.DrawText(g, frame.HasSignal ? "LIVE AUDIO" : "NO AUDIO", font,
                     new Rectangle(2, Height - 19, Width - 4, 15),
-                    frame.HasSignal ? Color.FromArgb(111, 224, 171) : Theme.Dim,
+                    frame.HasSignal ? Theme.Signal : Theme.Dim,
                     TextFormatFlags.HorizontalCenter);
             }
         }
