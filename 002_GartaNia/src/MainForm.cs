@@ -60,13 +60,13 @@ namespace GartaNia
             picture.AutoChanged += v => { settings.AutoOpen = v; try { settings.Save(); } catch (Exception e) { Log.Write(e.Message); } };
             picture.Completed += p => messages.Add("[SSTV] " + Path.GetFileName(p));
 
-            var owner = new ConsoleSurface { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Padding = new Padding(12) };
-            owner.RowStyles.Add(new RowStyle(SizeType.Absolute, 95));
-            owner.RowStyles.Add(new RowStyle(SizeType.Absolute, 70));
-            owner.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-            owner.RowStyles.Add(new RowStyle(SizeType.Absolute, 54));
-            owner.RowStyles.Add(new RowStyle(SizeType.Absolute, 68));
-            Controls.Add(owner);
+            var surface = new ConsoleSurface { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Padding = new Padding(12) };
+            surface.RowStyles.Add(new RowStyle(SizeType.Absolute, 95));
+            surface.RowStyles.Add(new RowStyle(SizeType.Absolute, 70));
+            surface.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
+            surface.RowStyles.Add(new RowStyle(SizeType.Absolute, 54));
+            surface.RowStyles.Add(new RowStyle(SizeType.Absolute, 68));
+            Controls.Add(surface);
 
             var top = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3, RowCount = 1 };
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 80));
@@ -81,7 +81,7 @@ namespace GartaNia
             };
             top.Controls.Add(logo, 1, 0);
             status.Dock = DockStyle.Fill; top.Controls.Add(status, 2, 0);
-            owner.Controls.Add(top, 0, 0);
+            surface.Controls.Add(top, 0, 0);
 
             var toolbar = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(0, 10, 0, 0) };
             // Play, Pause and Stop are all awaited on the UI thread. Play relies on the busy flag
@@ -106,7 +106,7 @@ namespace GartaNia
             // switched live when already running.
             stream.SelectedIndexChanged += async (s, e) => { if (!restoring && receiver.Running) { await Play(); } };
             toolbar.Controls.Add(stream);
-            owner.Controls.Add(toolbar, 0, 1);
+            surface.Controls.Add(toolbar, 0, 1);
 
             var metering = new TableLayoutPanel
             {
@@ -150,7 +150,7 @@ namespace GartaNia
             slogan.Dock = DockStyle.Fill; slogan.TextAlign = ContentAlignment.MiddleCenter;
             console.Controls.Add(slogan, 0, 2); console.SetColumnSpan(slogan, 2);
             metering.Controls.Add(console, 2, 0);
-            owner.Controls.Add(metering, 0, 2);
+            surface.Controls.Add(metering, 0, 2);
 
             var lower = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 4, RowCount = 1 };
             foreach (int pct in new[] { 38, 23, 20, 19 }) lower.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, pct));
@@ -163,11 +163,11 @@ namespace GartaNia
             var settingsButton = Theme.Button("Settings", async (s, e) => await Configure());
             settingsButton.Dock = DockStyle.Fill;
             lower.Controls.Add(settingsButton, 2, 0);
-            var history = Theme.Button("History / About", (s, e) => HistoryMenu(historyPlaceholder()));
+            var history = Theme.Button("History / About", (s, e) => HistoryMenu(HistoryAnchor()));
             history.Dock = DockStyle.Fill;
             lower.Controls.Add(history, 3, 0);
-            owner.Controls.Add(lower, 0, 3);
-            owner.Controls.Add(ticker, 0, 4);
+            surface.Controls.Add(lower, 0, 3);
+            surface.Controls.Add(ticker, 0, 4);
 
             // A new connection or off-air state tears down the feed poller and resets the router.
             // Stale titles and messages from the previous session then cannot reach the ticker.
@@ -229,9 +229,9 @@ namespace GartaNia
             }
         }
 
-        private void CaptureLevels(float a, float b, float c, float d)
+        private void CaptureLevels(float leftRms, float rightRms, float leftPeak, float rightPeak)
         {
-            lock (meterGate) { rmsLeft = a; rmsRight = b; peakLeft = c; peakRight = d; }
+            lock (meterGate) { rmsLeft = leftRms; rmsRight = rightRms; peakLeft = leftPeak; peakRight = rightPeak; }
         }
 
         private void UpdateMeters()
@@ -256,7 +256,7 @@ namespace GartaNia
             bars.Invalidate();
         }
 
-        private Control historyPlaceholder() { return this; }
+        private Control HistoryAnchor() { return this; }
 
         private void Ui(Action a)
         {
