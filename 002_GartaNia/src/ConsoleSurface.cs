@@ -1,8 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using NAudio.Wave;
 
 namespace GartaNia {
     public sealed class ConsoleSurface : TableLayoutPanel {

@@ -1,12 +1,7 @@
 using System;
-using System.Collections.Concurrent;
-using NAudio.CoreAudioApi;
-using NAudio.Wave;
 using System.Drawing;
 using System.IO;
-using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace GartaNia

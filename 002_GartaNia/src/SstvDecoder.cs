@@ -1,5 +1,4 @@
 using System;
-using NAudio.Wave;
 
 namespace GartaNia {
   /// <summary>Decoded transmission notification delivered on the caller's context.</summary>
