@@ -33,7 +33,7 @@ namespace GartaNia {
   /// its proportions at any control size. The dial centre sits on the bottom edge of the face at
   /// (140,151).
   /// </summary>
-  protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;float scale=Math.Min(Width/280f,Height/185f);g.TranslateTransform((Width-280*scale)/2,(Height-185*scale)/2);g.ScaleTransform(scale,scale);using(var border=new Pen(Color.FromArgb(91,102,108),2))g.DrawRectangle(border,2,2,275,151);using(var back=new LinearGradientBrush(new Rectangle(6,6,268,144),Color.FromArgb(237,207,142),Color.FromArgb(186,140,63),90))g.FillRectangle(back,6,6,268,144);float cx=140,cy=151,r=108;int[] marks=VuMeter.marks;
+  protected override void OnPaint(PaintEventArgs e){var g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;float scale=Math.Min(Width/280f,Height/185f);g.TranslateTransform((Width-280*scale)/2,(Height-185*scale)/2);g.ScaleTransform(scale,scale);using(var border=new Pen(Color.FromArgb(91,102,108),2))g.DrawRectangle(border,2,2,275,151);using(var back=new LinearGradientBrush(new Rectangle(6,6,268,144),Color.FromArgb(237,207,142),Color.FromArgb(186,140,63),90))g.FillRectangle(back,6,6,268,144);float cx=140,cy=151,r=108;
    // 39 ticks, 2.65 degrees apart, span roughly -140 to -39 degrees. Every fifth tick is major,
    // and ticks past index 29 are red for the overload zone.
    for(int i=0;i<=38;i++){double a=(-140+i*2.65)*Math.PI/180;bool major=i%5==0;using(var p=new Pen(i>29?Color.FromArgb(154,39,23):Color.FromArgb(34,30,24),major?2:1))g.DrawLine(p,cx+(float)Math.Cos(a)*(r-(major?11:6)),cy+(float)Math.Sin(a)*(r-(major?11:6)),cx+(float)Math.Cos(a)*r,cy+(float)Math.Sin(a)*r);}
