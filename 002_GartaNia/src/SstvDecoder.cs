@@ -57,8 +57,8 @@ namespace GartaNia {
 
     public void Process(float[] input) {
       foreach (float value in input) {
-        double left = float.IsNaN(value) || float.IsInfinity(value) ? 0 : value;
-        double i = left * cos[osc], q = left * sin[osc]; osc = (osc + 1) % cos.Length;
+        double sample = float.IsNaN(value) || float.IsInfinity(value) ? 0 : value;
+        double i = sample * cos[osc], q = sample * sin[osc]; osc = (osc + 1) % cos.Length;
         re[pos] = re[pos + n] = i; im[pos] = im[pos + n] = q; pos = (pos + 1) % n;
         if (++phase < dec) continue; phase = 0; double I = 0, Q = 0;
         for (int k = 0; k < n; k++) { I += h[k] * re[pos + k]; Q += h[k] * im[pos + k]; }
@@ -159,8 +159,8 @@ namespace GartaNia {
       double sum = 0, squares = 0; int valid = 0;
       for (long sample = first; sample < end; sample++) { double v = freq[sample & Mask]; if (!Finite(v)) continue; sum += v; squares += v * v; valid++; }
       // When valid is 0 this gives NaN. Callers reject such results through the Valid count.
-      double arithmetic = sum / valid;
-      return new MeanResult { Value = arithmetic, Sd = Math.Sqrt(Math.Max(0, squares / valid - arithmetic * arithmetic)), Valid = valid };
+      double mean = sum / valid;
+      return new MeanResult { Value = mean, Sd = Math.Sqrt(Math.Max(0, squares / valid - mean * mean)), Valid = valid };
     }
     void Header(double a, double b) {
       MeanResult leader = Mean(a - S(.110), a - S(.012)), first = Mean(b + S(.012), b + S(.280));
@@ -206,17 +206,17 @@ namespace GartaNia {
     void Fit() {
       // The header anchor enters the fit as two points at x=0, which pins the origin while there
       // are few syncs.
-      double count0 = 2, sumX = 0, sumY = 2 * anchor, sumXX = 0, sumXY = 0;
+      double points = 2, sumX = 0, sumY = 2 * anchor, sumXX = 0, sumXY = 0;
       int first = 999, last = -1;
       foreach (var pair in sync) { int x = pair.Key; double y = pair.Value;
-        count0++; sumX += x; sumY += y; sumXX += x * x; sumXY += x * y; first = Math.Min(first, x); last = Math.Max(last, x); }
+        points++; sumX += x; sumY += y; sumXX += x * x; sumXY += x * y; first = Math.Min(first, x); last = Math.Max(last, x); }
       if (sync.Count >= 3 && last - first >= 4) {
-        double denominator = count0 * sumXX - sumX * sumX;
+        double denominator = points * sumXX - sumX * sumX;
         // The fitted line length is limited to ±1% of the nominal 150 ms.
-        if (Math.Abs(denominator) > 1e-9) { lineLen = Clamp((count0 * sumXY - sumX * sumY) / denominator,
+        if (Math.Abs(denominator) > 1e-9) { lineLen = Clamp((points * sumXY - sumX * sumY) / denominator,
           nominal * .99, nominal * 1.01); fitted = true; }
       }
-      origin = (sumY - lineLen * sumX) / count0;
+      origin = (sumY - lineLen * sumX) / points;
     }
     void Ready() {
       while (receiving && nextLine < 240) { double start = origin + nextLine * lineLen;
@@ -244,11 +244,11 @@ namespace GartaNia {
     void Line(int n, double start) { const int width = 320; double scale = fs * lineLen / nominal;
       double luminance = .088 * scale / width, chrominance = .044 * scale / width;
       var row = new float[width]; var colour = new float[width]; int interpolated = 0;
-      for (int x = 0; x < width; x++) { double eedge = x == 0 ? .5 : 0, redge = x == width - 1 ? .5 : 0;
-        double v = Pixel(start + .012 * scale + (x + eedge) * luminance, start + .012 * scale + (x + 1 - redge) * luminance);
+      for (int x = 0; x < width; x++) { double leftEdge = x == 0 ? .5 : 0, rightEdge = x == width - 1 ? .5 : 0;
+        double v = Pixel(start + .012 * scale + (x + leftEdge) * luminance, start + .012 * scale + (x + 1 - rightEdge) * luminance);
         if (!Finite(v)) { interpolated++; v = 128; } row[x] = (float)v;
-        v = Pixel(start + .106 * scale + (x + eedge) * chrominance,
-                  start + .106 * scale + (x + 1 - redge) * chrominance);
+        v = Pixel(start + .106 * scale + (x + leftEdge) * chrominance,
+                  start + .106 * scale + (x + 1 - rightEdge) * chrominance);
         if (!Finite(v)) { interpolated++; v = 128; } colour[x] = (float)v; }
       y[n] = row; c[n] = colour; bool found = sync.ContainsKey(n) || sync.ContainsKey(n + 1);
       // Ten consecutive lines without a sync at line n or n+1 end the picture.
