@@ -45,9 +45,9 @@ namespace GartaNia {
         while (!ct.IsCancellationRequested) {
           var next = TimeSpan.FromSeconds(5);
           try {
-            string mailText = null, songText = null;
+            string messageText = null, songText = null;
             if (snapshot.EnableMessages && !string.IsNullOrWhiteSpace(snapshot.MessageFeed))
-              mailText = await Get(snapshot.MessageFeed, ct).ConfigureAwait(false);
+              messageText = await Get(snapshot.MessageFeed, ct).ConfigureAwait(false);
             // The first address that yields a non-empty song is used. One failing address only
             // logs and moves on to the next.
             if (candidates.Length > 0) foreach (string address in candidates) {
@@ -62,7 +62,7 @@ namespace GartaNia {
               // Results are dropped if Start or Dispose ran after this loop began, because the
               // epoch will have moved on.
               if (generation != epoch || ct.IsCancellationRequested) return;
-              if (mailText != null) router.AcceptMessage(mailText);
+              if (messageText != null) router.AcceptMessage(messageText);
               if (songText != null) router.AcceptSong(songText);
             });
           } catch (Exception e) {
